@@ -69,7 +69,7 @@ namespace oz.framework.log
 
 		public void Error(string message, Exception e)
 		{
-			Console.Error.WriteLine("ERROR " + message + " " + e);
+			Console.Error.WriteLine("ERROR " + message + " (" + e.GetType().Name + ")");
 		}
 	}
 }
