@@ -23,8 +23,8 @@ namespace oz.udr
 		}
 
 		/// <summary>
-		/// Resources are handled in order, and each may rewrite info.Language. The result carries
-		/// the mutated info plus whether any language list or text differed.
+		/// Resources are handled in order, and each may rewrite its values in info.Language's order.
+		/// The result carries the mutated info plus whether any language list or text differed.
 		/// </summary>
 		public OZUDRResult syncResource(OZConnection ozconn, OZLog log, OZUDRInfo info)
 		{
@@ -39,8 +39,7 @@ namespace oz.udr
 			string programID = getProgramID(info);
 			languageLength = info.Language.Length;
 			
-			// The request's language list is joined once, before any resource rewrites
-			// info.Language, so every resource is compared against the caller's original list.
+			// The request's language list is joined once, and every resource is compared against it.
 			languges = OZTokenizer.join("#%$oz*&^", info.Language);
 
 			for (int i = 0, ii = info.Resource.Length; i < ii; i++)
@@ -263,8 +262,8 @@ namespace oz.udr
 						}
 
 						// A site row replaces the dictionary lists wholesale rather than merging.
-						// A language that is null in the site row is dropped even when the
-						// dictionary has it.
+						// A language that is null in the site row keeps the text sent even when
+						// the dictionary has it.
 						languages = languages2;
 						values = values2;
 					}
@@ -297,10 +296,16 @@ namespace oz.udr
 						isUpdate = true;
 					}
 					
-					// Later resources and insert see this rewritten list instead of the caller's
-					// original one.
-					info.Language = tmpLanguages;
-					info.Resource[index].Value = tmpValues;
+					// The values are put in the order of info.Language, which stays the caller's list
+					// for later resources and insert. A language the row lacks keeps the text sent.
+					for (int j = 0; j < info.Language.Length; j++)
+					{
+						int k = languages.IndexOf(info.Language[j].ToLower());
+						if (k >= 0)
+						{
+							info.Resource[index].Value[j] = tmpValues[k];
+						}
+					}
 				}
 				else
 				{
@@ -354,8 +359,8 @@ namespace oz.udr
 		}
 
 		/// <summary>
-		/// Adds an unknown label to DD_REPORT, using the current info.Language order to map values
-		/// to columns. An earlier resource may already have rewritten that order.
+		/// Adds an unknown label to DD_REPORT, using the info.Language order to map values to
+		/// columns.
 		/// </summary>
 		public void insert(IDbConnection conn, string programID, string objectID, string gridID, OZUDRInfo info, int index)
 		{
@@ -429,8 +434,13 @@ namespace oz.udr
 				}
 				
 				// Each missing language is filled with the Korean text. If no ko/kr entry was
-				// sent, tempValue stays empty and the missing columns get an empty string. Korean
-				// has no fallback, so @DD_KO is bound only when ko/kr is present.
+				// sent, tempValue stays empty and the missing columns, Korean too, get an empty string.
+				if (!checkVector[0])
+				{
+					AddParameter(ppstmt, "@DD_KO", tempValue, DbType.String);
+					AddParameter(ppstmt, "@DD_KO_FULL_NM", tempValue, DbType.String);
+				}
+				
 				if (!checkVector[1])
 				{
 					AddParameter(ppstmt, "@DD_EN", tempValue, DbType.String);

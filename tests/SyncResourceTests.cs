@@ -72,11 +72,12 @@ namespace tests
 		{
 			Seed("DD_REPORT", "Title", "매출", null, "销售", null, "Doanh thu");
 
-			OZUDRResult result = Sync("/sales/", "Daily.ozr", "en/us,ko/kr", "Title=Sales,매출");
+			OZUDRResult result = Sync("/sales/", "Daily.ozr", "en/us,ko/kr", "Title=Sales,매출액", "Sum=Sum,총계");
 
 			Assert.True(result.IsUpdate);
-			Assert.Equal(new[] { "ko/kr", "zh/cn", "vi/vn" }, result.Info.Language);
-			Assert.Equal(new[] { "매출", "销售", "Doanh thu" }, result.Info.Resource[0].Value);
+			Assert.Equal(new[] { "en/us", "ko/kr" }, result.Info.Language);
+			Assert.Equal(new[] { "Sales", "매출" }, result.Info.Resource[0].Value);
+			Assert.Equal(new[] { "총계", "총계", "Sum" }, Row("Sum")[3..6]);
 			Assert.False(Sync("/sales/", "Daily.ozr", "ko/kr,zh/cn,vi/vn", "Title=매출,销售,Doanh thu").IsUpdate);
 			Assert.True(Sync("/sales/", "Daily.ozr", "ko/kr,zh/cn,vi/vn", "Title=매출,销售,Sales").IsUpdate);
 		}
@@ -84,7 +85,7 @@ namespace tests
 		[Fact]
 		public void SiteRowReplacesTheDictionaryWholesaleButOverridesNothingAlone()
 		{
-			Seed("DD_REPORT", "Title", "매출", "Sales", null, null, null);
+			Seed("DD_REPORT", "Title", "매출액", "Sales", null, null, null);
 			Seed("DD_REPORT_SITE", "Title", null, "Revenue", null, "Uriage", null);
 			Seed("DD_REPORT_SITE", "Total", "총계", "Sum", null, null, null);
 
@@ -92,8 +93,8 @@ namespace tests
 
 			Assert.Equal(new[] { "합계", "Total" }, result.Info.Resource[0].Value);
 			Assert.Equal("Total", Row("Total")[5]);
-			Assert.Equal(new[] { "en/us", "ja/jp" }, result.Info.Language);
-			Assert.Equal(new[] { "Revenue", "Uriage" }, result.Info.Resource[1].Value);
+			Assert.Equal(new[] { "ko/kr", "en/us" }, result.Info.Language);
+			Assert.Equal(new[] { "매출", "Revenue" }, result.Info.Resource[1].Value);
 		}
 
 		[Fact]
@@ -107,6 +108,9 @@ namespace tests
 			Assert.NotNull(row[15]);
 			Assert.Equal(row[15], row[16]);
 			Assert.Equal(".", Row("Total")[14]);
+
+			Sync("/sales/", "Daily.ozr", "en/us", "Memo=Note");
+			Assert.Equal(new[] { "", "", "Note", "Note", "" }, Row("Memo")[3..8]);
 		}
 
 		[Fact]
@@ -127,8 +131,9 @@ namespace tests
 			Exception e = Assert.Throws<Exception>(() => example.Program.Sync(null, "/sales/", "Daily.ozr", "ko/kr", "Title=매출"));
 			Assert.Equal("Connection is null.", e.Message);
 
-			Assert.Throws<SqlException>(() => Sync("/sales/", "Daily.ozr", "en/us", "Title=Sales"));
-			Assert.Null(Row("Title"));
+			new SqlCommand("drop table DD_REPORT_SITE", conn).ExecuteNonQuery();
+			Seed("DD_REPORT", "Title", "매출", null, null, null, null);
+			Assert.Throws<SqlException>(() => Sync("/sales/", "Daily.ozr", "ko/kr", "Title=매출"));
 		}
 	}
 }
