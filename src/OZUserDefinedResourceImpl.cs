@@ -70,23 +70,17 @@ namespace oz.udr
 			{
 				reportName = reportName.Substring(0, index);
 			}
-			string category = info.Category;
-
-			return category + reportName;
+			return info.Category + reportName;
 		}
 
 		private string getGridID(Resource resource)
 		{
 			// Every lookup and insert uses the same GridID, "Single".
-			string gridID = "Single";
-			
-			return gridID;
+			return "Single";
 		}
 		
 		private string getBandName(Resource resource)
 		{
-			string desc = string.Empty;
-
 			string bandName = string.Empty;
 			string parentName = string.Empty;
 			log.Debug("================================================");
@@ -105,9 +99,7 @@ namespace oz.udr
 				}
 			}
 			// Missing keys stay empty, so a resource with neither key yields ".".
-			desc = bandName + "." + parentName;
-			
-			return desc;
+			return bandName + "." + parentName;
 		}
 
 		/// <summary>
